@@ -207,10 +207,10 @@ namespace BootLoaderLib {
 					throw new Exception("Command rejected.");
 				}
 
-				// Reads the four bytes after the first ACK into slots 1 to 4; slot 0 still holds
-				// that ACK, so this check always passes.
+				// Reads the four bytes after the first ACK into slots 1 to 4; slot 4 holds the
+				// closing ACK.
 				serialPort.Read(response, 1, 4);
-				if (response[0] != (byte)BLRespEnum.ACK) {
+				if (response[4] != (byte)BLRespEnum.ACK) {
 					throw new Exception("Read rejected.");
 				}
 				data[0] = response[2];
@@ -509,7 +509,7 @@ namespace BootLoaderLib {
 
 			command[0] = (byte)BLCmdEnum.WP;
 			command[1] = GetChecksum(command, 0, 1);
-			command[2] = 1;
+			command[2] = 0;
 			command[3] = sector;
 			command[4] = (byte)~GetChecksum(command, 2, 2);
 
@@ -581,6 +581,7 @@ namespace BootLoaderLib {
 			vars.sectorSize = new uint[10];
 			vars.sectorCRC = new byte[10];
 			vars.sectorCount = 0;
+			vars.CRCValue = 0;
 
 			byte[] buff = new byte[vars.programSize];
 
@@ -597,7 +598,7 @@ namespace BootLoaderLib {
 				BinaryReader br = new BinaryReader(new FileStream(fileName, FileMode.Open));
 				// Skips ahead to the first ':' record marker; offsets below assume fixed field
 				// widths and two-character line endings.
-				br.BaseStream.Position = 1;
+				br.BaseStream.Position = 0;
 				while (c[0] != ':') {
 					br.Read(c, 0, 1);
 				}
@@ -669,8 +670,6 @@ namespace BootLoaderLib {
 
 				for (int i = 0; i < vars.sectorCount; i++) {
 					vars.sectorCRC[i] = GetChecksum(vars.sectorData[i], 0, (int)vars.sectorSize[i]);
-					// CRCValue is XORed in and never reset here, so it carries over from any
-					// earlier parse.
 					vars.CRCValue ^= vars.sectorCRC[i];
 				}
 			}
@@ -686,6 +685,7 @@ namespace BootLoaderLib {
 			vars.bin[0] = new byte[(vars.programSize) >> 1];
 			vars.startAddress = new uint[3];
 			vars.program = 0;
+			vars.CRCValue = 0;
 			this.Status = "Reading File...";
 
 			if (Path.GetExtension(vars.fileName) == ".bin") {
@@ -707,7 +707,7 @@ namespace BootLoaderLib {
 				}
 				i = 0;
 				BinaryReader br = new BinaryReader(new FileStream(fileName, FileMode.Open));
-				br.BaseStream.Position = 1;
+				br.BaseStream.Position = 0;
 				while (c[0] != ':') {
 					br.Read(c, 0, 1);
 				}
@@ -893,7 +893,7 @@ namespace BootLoaderLib {
 				if (vars.extendedErase) {
 					this.ExtErase(2, (byte)(vars.bin[i][6]));
 				}
-				else {
+				else if (i == 0) {
 					this.Erase(0xA0, 0x8000000);
 				}
 				this.Progress += 2;
@@ -1017,6 +1017,7 @@ namespace BootLoaderLib {
 						this.Progress = 99;
 					}
 				}
+				int CRCStart = CRC;
 				int CRCInc = 0;
 				int CRCSize = (int)vars.binSize[j];
 				// Uses the same 8 KB blocking as HexToBinary so the values can match; later
@@ -1030,7 +1031,7 @@ namespace BootLoaderLib {
 				CRC ^= GetChecksum(pgBuf, CRCInc, CRCSize);
 				temp = 0;
 				if (CRC != this.vars.CRCValue) {
-					CRC = 0;
+					CRC = CRCStart;
 					CRCInc = 0;
 					CRCSize = (int)vars.binSize[j];
 					while (CRCSize > 8192) {
@@ -1042,7 +1043,7 @@ namespace BootLoaderLib {
 					CRC ^= GetChecksum(pgBuf, CRCInc, CRCSize);
 				}
 				if (CRC != this.vars.CRCValue) {
-					CRC = 0;
+					CRC = CRCStart;
 					CRCInc = 0;
 					CRCSize = (int)vars.binSize[j];
 					while (CRCSize > 8192) {
