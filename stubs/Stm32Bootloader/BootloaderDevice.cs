@@ -208,9 +208,7 @@ namespace Stm32Bootloader {
 
 		byte[] Receive(int length) {
 			byte[] bytes = new byte[length];
-			for (int i = 0; i < length; i++) {
-				bytes[i] = (byte)port.ReadByte();
-			}
+			port.ReadExactly(bytes);
 			return bytes;
 		}
 
