@@ -595,7 +595,7 @@ namespace BootLoaderLib {
 				int count = 0;
 				int buffCount = 0;
 				int increment = 0;
-				BinaryReader br = new BinaryReader(new FileStream(fileName, FileMode.Open));
+				using BinaryReader br = new BinaryReader(new FileStream(fileName, FileMode.Open));
 				// Skips ahead to the first ':' record marker; offsets below assume fixed field
 				// widths and two-character line endings.
 				br.BaseStream.Position = 0;
@@ -706,7 +706,7 @@ namespace BootLoaderLib {
 					toBit[i + 55] = (byte)i;
 				}
 				i = 0;
-				BinaryReader br = new BinaryReader(new FileStream(fileName, FileMode.Open));
+				using BinaryReader br = new BinaryReader(new FileStream(fileName, FileMode.Open));
 				br.BaseStream.Position = 0;
 				while (c[0] != ':') {
 					br.Read(c, 0, 1);
@@ -727,7 +727,7 @@ namespace BootLoaderLib {
 								k++;
 								j += 2;
 							}
-							j = count;
+							j = i;
 							if (vars.program < (int)Constants.MAX_PROGRAMS) {
 								vars.binSize[vars.program] = k;
 								k = 0;
@@ -856,14 +856,18 @@ namespace BootLoaderLib {
 				// Full 256-byte blocks go out while more than 256 remain, so the final write holds
 				// 1 to 256 bytes; a sector that is an exact multiple still ends with a full block.
 				while (writeSize - buffCounter > 256 && this.Connected == true) {
-					this.Write(address, vars.sectorData[i], buffCounter, 256);
+					if (!this.Write(address, vars.sectorData[i], buffCounter, 256)) {
+						this.Connected = false;
+					}
 					buffCounter += 256;
 					address += 256;
 					this.Progress = this.Progress + vars.progressStep;
 				}
 				writeSize -= buffCounter;
 
-				this.Write(address, vars.sectorData[i], buffCounter, (short)writeSize);
+				if (this.Connected == true && !this.Write(address, vars.sectorData[i], buffCounter, (short)writeSize)) {
+					this.Connected = false;
+				}
 			}
 		}
 
@@ -899,13 +903,17 @@ namespace BootLoaderLib {
 				this.Progress += 2;
 				this.Status = "Programming...";
 				while (writeSize - buffCounter > 256 && this.Connected == true) {
-					this.Write(address, vars.bin[i], buffCounter, 256);
+					if (!this.Write(address, vars.bin[i], buffCounter, 256)) {
+						this.Connected = false;
+					}
 					buffCounter += 256;
 					address += 256;
 					this.Progress = this.Progress + vars.progressStep;
 				}
 				writeSize -= buffCounter;
-				this.Write(address, vars.bin[i], buffCounter, (short)(writeSize));
+				if (this.Connected == true && !this.Write(address, vars.bin[i], buffCounter, (short)(writeSize))) {
+					this.Connected = false;
+				}
 				
 			}
 		}

@@ -170,6 +170,19 @@ namespace BootLoaderLib.Tests {
 			}
 			AssertFlashHoldsFirmware();
 
+			// A first program of under 128 bytes, then a block that the device refuses.
+			string[] lines = File.ReadAllLines(firmware);
+			bootLoader.vars.fileName = Path.Combine(folder, "small.bin");
+			File.WriteAllText(bootLoader.vars.fileName, string.Join("\r\n", lines[..5].Concat(lines[21..])) + "\r\n");
+			bootLoader.vars.programSize = (int)new FileInfo(bootLoader.vars.fileName).Length;
+			bootLoader.HexToBinary(bootLoader.vars.fileName);
+			bootLoader.ProgramFromFile(bootLoader.vars.fileName);
+			Assert.True(bootLoader.VerifyWrittenProgram());
+			bootLoader.WriteProtect(5);
+			bootLoader.ProgramFromFile(bootLoader.vars.fileName);
+			Assert.Equal("Write Failed.", bootLoader.Status);
+			Assert.False(bootLoader.VerifyWrittenProgram());
+
 			bootLoader.vars.fileName = "firmware.hex";
 			Assert.Equal("Invalid file type", Assert.Throws<Exception>(() => bootLoader.HexToBinary(firmware)).Message);
 		}
