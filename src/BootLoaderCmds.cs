@@ -97,7 +97,7 @@ namespace BootLoaderLib {
 			}
 			// The bootloader link runs at 115200 baud, 8 data bits, even parity; a 5 second read
 			// timeout bounds every blocking read below.
-			serialPort = new System.IO.Ports.SerialPort(vars.portName, 115200, Parity.Even, 8);
+			serialPort = new SerialPort(vars.portName, 115200, Parity.Even, 8);
 			serialPort.ReadTimeout = 5000;
 
 			if (!serialPort.IsOpen) {
@@ -409,7 +409,7 @@ namespace BootLoaderLib {
 			command[1] = (byte)~command[0];
 			// 255 is the global mass erase code and 0 its checksum, so count, address and sec
 			// never reach the device.
-			command[2] = (byte)255;
+			command[2] = 255;
 			command[3] = 0;
 
 			try {
@@ -479,7 +479,7 @@ namespace BootLoaderLib {
 				command[6 + (i * 2) + 1] = (byte)(command[5] + 1 + i);
 			}
 			// The trailing checksum covers every byte after the command pair, excluding itself.
-			command[command.Length - 1] = (byte)~GetChecksum(command, 2, (short)(command.Length - 3));
+			command[command.Length - 1] = (byte)~GetChecksum(command, 2, command.Length - 3);
 
 			try {
 				if (!vars.extendedErase) {
@@ -566,7 +566,7 @@ namespace BootLoaderLib {
 		public byte GetChecksum(byte[] data, int offset, int length) {
 			byte checksum = 255;
 			for (int i = offset; i < (length + offset); i++) {
-				checksum ^= (data[i]);
+				checksum ^= data[i];
 			}
 			return checksum;
 		}
@@ -602,7 +602,7 @@ namespace BootLoaderLib {
 				while (c[0] != ':') {
 					br.Read(c, 0, 1);
 				}
-				while (((BinaryReader)br).BaseStream.Position < vars.programSize) {
+				while (br.BaseStream.Position < vars.programSize) {
 					while (count < 255) {
 						//read one hex line
 						br.Read(c, 0, 2);
@@ -744,9 +744,9 @@ namespace BootLoaderLib {
 								// Only the first 04 record of each program sets its start, placing
 								// those 16 bits in the top half.
 								vars.startAddress[vars.program] = ((uint)(toBit[c[0]] << 28))
-									| ((uint)(toBit[(int)c[1]] << 24))
-									| ((uint)(toBit[(int)c[2]] << 20))
-									| ((uint)(toBit[(int)c[3]] << 16));
+									| ((uint)(toBit[c[1]] << 24))
+									| ((uint)(toBit[c[2]] << 20))
+									| ((uint)(toBit[c[3]] << 16));
 							}
 							br.BaseStream.Position += 5;
 						} else if (c[2] == '0') {
@@ -776,7 +776,7 @@ namespace BootLoaderLib {
 				k = 0;
 				this.Status = "Ready";
 				j = 0;
-				int f = (int)vars.binSize[0];
+				int f = vars.binSize[0];
 				// The checksum is taken per 8 KB block with the 255 seed cancelled between blocks;
 				// programs after the first use 32 KB blocks.
 				while (f > 8192) {
@@ -789,7 +789,7 @@ namespace BootLoaderLib {
 				if (vars.program > 1) {
 					for (int z = 1; z < vars.program; z++) {
 						j = 0;
-						f = (int)vars.binSize[z];
+						f = vars.binSize[z];
 						while (f > 32768) {
 							vars.CRCValue ^= GetChecksum(vars.bin[z], j, 32768);
 							vars.CRCValue ^= 0xFF;
@@ -879,7 +879,7 @@ namespace BootLoaderLib {
 			int i = 0;
 			uint address;
 			for (;i < vars.program && this.Connected == true; i++) {
-				writeSize = (int)vars.binSize[i];
+				writeSize = vars.binSize[i];
 				buffCounter = 0;
 				// Byte 6 of the image supplies the sector number used for both the write address
 				// and the erase.
@@ -895,7 +895,7 @@ namespace BootLoaderLib {
 				}
 				this.Status = "Erasing...";
 				if (vars.extendedErase) {
-					this.ExtErase(2, (byte)(vars.bin[i][6]));
+					this.ExtErase(2, vars.bin[i][6]);
 				}
 				else if (i == 0) {
 					this.Erase(0xA0, 0x8000000);
@@ -911,7 +911,7 @@ namespace BootLoaderLib {
 					this.Progress = this.Progress + vars.progressStep;
 				}
 				writeSize -= buffCounter;
-				if (this.Connected == true && !this.Write(address, vars.bin[i], buffCounter, (short)(writeSize))) {
+				if (this.Connected == true && !this.Write(address, vars.bin[i], buffCounter, (short)writeSize)) {
 					this.Connected = false;
 				}
 				
@@ -997,7 +997,7 @@ namespace BootLoaderLib {
 
 			for (int j = 0; j < this.vars.program && this.Connected == true; j++) {
 				i = this.vars.startAddress[j];
-				count = (int)this.vars.binSize[j];
+				count = this.vars.binSize[j];
 				while (count - temp > 0 && this.Connected == true) {
 					if (count - temp < 256) {
 						inc = count - temp;
@@ -1027,7 +1027,7 @@ namespace BootLoaderLib {
 				}
 				int CRCStart = CRC;
 				int CRCInc = 0;
-				int CRCSize = (int)vars.binSize[j];
+				int CRCSize = vars.binSize[j];
 				// Uses the same 8 KB blocking as HexToBinary so the values can match; later
 				// programs there use 32 KB blocks.
 				while (CRCSize > 8192) {
@@ -1041,7 +1041,7 @@ namespace BootLoaderLib {
 				if (CRC != this.vars.CRCValue) {
 					CRC = CRCStart;
 					CRCInc = 0;
-					CRCSize = (int)vars.binSize[j];
+					CRCSize = vars.binSize[j];
 					while (CRCSize > 8192) {
 						CRC ^= GetChecksum(pgBuf, CRCInc, 8192);
 						CRC ^= 0xFF;
@@ -1053,7 +1053,7 @@ namespace BootLoaderLib {
 				if (CRC != this.vars.CRCValue) {
 					CRC = CRCStart;
 					CRCInc = 0;
-					CRCSize = (int)vars.binSize[j];
+					CRCSize = vars.binSize[j];
 					while (CRCSize > 8192) {
 						CRC ^= GetChecksum(pgBuf, CRCInc, 8192);
 						CRC ^= 0xFF;
