@@ -218,7 +218,6 @@ namespace BootLoaderLib {
 			} catch (Exception) {
 				vars.errorMessage = "GetVersion Failed";
 			}
-			return;
 		}
 
 		public void GetID() {
@@ -403,12 +402,10 @@ namespace BootLoaderLib {
 			byte[] command = new byte[4];
 			byte[] response = new byte[1];
 
-			int sec = (address - 0x08000000) / 0x800;
-			
 			command[0] = (byte)BLCmdEnum.ER;
 			command[1] = (byte)~command[0];
-			// 255 is the global mass erase code and 0 its checksum, so count, address and sec
-			// never reach the device.
+			// 255 is the global mass erase code and 0 its checksum, so count and address never
+			// reach the device.
 			command[2] = 255;
 			command[3] = 0;
 
@@ -872,7 +869,6 @@ namespace BootLoaderLib {
 		}
 
 		public void ProgramFromFile(string fileName) {
-			char[] buff = new char[3];
 			vars.progressStep = 50f / (vars.programSize / 256);
 			int writeSize = 0;
 			int buffCounter = 0;
