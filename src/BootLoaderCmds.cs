@@ -678,9 +678,9 @@ namespace BootLoaderLib {
 		/// </summary>
 		public void HexToBinary(string fileName) {
 			vars.bin = new byte[4][];
-			vars.binSize = new int[3];
+			vars.binSize = new int[(int)Constants.MAX_PROGRAMS];
 			vars.bin[0] = new byte[(vars.programSize) >> 1];
-			vars.startAddress = new uint[3];
+			vars.startAddress = new uint[(int)Constants.MAX_PROGRAMS];
 			vars.program = 0;
 			vars.CRCValue = 0;
 			this.Status = "Reading File...";
