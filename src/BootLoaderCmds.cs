@@ -773,27 +773,27 @@ namespace BootLoaderLib {
 				k = 0;
 				this.Status = "Ready";
 				j = 0;
-				int f = vars.binSize[0];
+				int CRCSize = vars.binSize[0];
 				// The checksum is taken per 8 KB block with the 255 seed cancelled between blocks;
 				// programs after the first use 32 KB blocks.
-				while (f > 8192) {
+				while (CRCSize > 8192) {
 					vars.CRCValue ^= GetChecksum(vars.bin[0], j, 8192);
 					vars.CRCValue ^= 0xFF;
 					j += 8192;
-					f -= 8192;
+					CRCSize -= 8192;
 				}
-				vars.CRCValue ^= GetChecksum(vars.bin[0], j, f);
+				vars.CRCValue ^= GetChecksum(vars.bin[0], j, CRCSize);
 				if (vars.program > 1) {
 					for (int z = 1; z < vars.program; z++) {
 						j = 0;
-						f = vars.binSize[z];
-						while (f > 32768) {
+						CRCSize = vars.binSize[z];
+						while (CRCSize > 32768) {
 							vars.CRCValue ^= GetChecksum(vars.bin[z], j, 32768);
 							vars.CRCValue ^= 0xFF;
 							j += 32768;
-							f -= 32768;
+							CRCSize -= 32768;
 						}
-						vars.CRCValue ^= GetChecksum(vars.bin[z], j, f);
+						vars.CRCValue ^= GetChecksum(vars.bin[z], j, CRCSize);
 						vars.programSize += vars.binSize[z];
 					}
 				}
@@ -803,17 +803,17 @@ namespace BootLoaderLib {
 		}
 
 		public void ProgramBinFile(string fileName) {
-			int temp = 0;
+			int totalSize = 0;
 			uint address;
 			int writeSize;
 			int buffCounter;
 
 			for (int i = 0; i < vars.sectorCount; i++) {
-				temp += (int)vars.sectorSize[i];
+				totalSize += (int)vars.sectorSize[i];
 			}
 			// Spreads 42 progress points over the 256-byte writes; below 256 bytes total this
 			// divides by zero.
-			vars.progressStep = 42f / (temp / 256);
+			vars.progressStep = 42f / (totalSize / 256);
 			if (!vars.extendedErase) {
 				// Without extended erase the whole flash is mass erased once up front, retried
 				// once after 20 ms.
@@ -920,9 +920,9 @@ namespace BootLoaderLib {
 		/// </summary>
 		public bool Verify() {
 			bool success = false;
-			uint i;
+			uint address;
 			int count;
-			int inc = 256;
+			int length = 256;
 			byte CRC = 0;
 			// Every sector is read from offset 0 into this buffer, so a sector can be at most 128
 			// KB.
@@ -930,28 +930,28 @@ namespace BootLoaderLib {
 			byte[] flashCRCBuf = new byte[this.vars.sectorCount];
 			float progInc = 0;
 			this.Status = "Verifying...";
-			for (int i2 = 0; i2 < this.vars.sectorCount && this.Connected == true; i2++) {
-				i = this.vars.sectorAddr[i2] << 16;
-				count = (int)this.vars.sectorSize[i2];
-				int inc2 = 0;
-				int inc3 = 0;
-				while (count - inc3 > 0 && this.Connected == true) {
-					if (count - inc3 < 256) {
-						inc = count - inc3;
+			for (int i = 0; i < this.vars.sectorCount && this.Connected == true; i++) {
+				address = this.vars.sectorAddr[i] << 16;
+				count = (int)this.vars.sectorSize[i];
+				int readCount = 0;
+				int offset = 0;
+				while (count - offset > 0 && this.Connected == true) {
+					if (count - offset < 256) {
+						length = count - offset;
 					} else {
-						inc = 256;
+						length = 256;
 					}
-					inc2 = Read(i, pgBuf, inc3, inc);
+					readCount = Read(address, pgBuf, offset, length);
 					// A short read is topped up with a direct read; the remainder is then
 					// discarded so the next command starts clean.
-					if (inc2 != inc) {
+					if (readCount != length) {
 						System.Threading.Thread.Sleep(20);
-						this.serialPort.Read(pgBuf, inc3 + inc2, inc - inc2);
+						this.serialPort.Read(pgBuf, offset + readCount, length - readCount);
 						System.Threading.Thread.Sleep(40);
 					}
 					this.serialPort.DiscardInBuffer();
-					inc3 += inc2;
-					i += (uint)inc2;
+					offset += readCount;
+					address += (uint)readCount;
 					if (this.Progress < 99) {
 						progInc += vars.progressStep;
 
@@ -963,8 +963,8 @@ namespace BootLoaderLib {
 						}
 					}
 				}
-				flashCRCBuf[i2] = GetChecksum(pgBuf, 0, inc3);
-				CRC ^= flashCRCBuf[i2];
+				flashCRCBuf[i] = GetChecksum(pgBuf, 0, offset);
+				CRC ^= flashCRCBuf[i];
 			}
 			if (CRC == this.vars.CRCValue) {
 				success = true;
@@ -978,40 +978,40 @@ namespace BootLoaderLib {
 		public bool VerifyWrittenProgram() {
 			int count;
 			byte[] pgBuf = new byte[vars.programSize];
-			int temp = 0;
+			int offset = 0;
 			int CRC = 0;
-			uint i;
+			uint address;
 			bool retVal = false;
-			int increment = 0;
-			int inc = 256;
+			int readCount = 0;
+			int length = 256;
 			float progInc = 0;
 
 			// Spreads the remaining progress over the expected reads so it stays below 100.
-			vars.progressStep = (100 - this.Progress) / (vars.programSize / inc);
+			vars.progressStep = (100 - this.Progress) / (vars.programSize / length);
 
 			this.Status = "Verifying...";
 
 			for (int j = 0; j < this.vars.program && this.Connected == true; j++) {
-				i = this.vars.startAddress[j];
+				address = this.vars.startAddress[j];
 				count = this.vars.binSize[j];
-				while (count - temp > 0 && this.Connected == true) {
-					if (count - temp < 256) {
-						inc = count - temp;
+				while (count - offset > 0 && this.Connected == true) {
+					if (count - offset < 256) {
+						length = count - offset;
 					} else {
-						inc = 256;
+						length = 256;
 					}
-					increment = Read(
-						i, 
+					readCount = Read(
+						address, 
 						pgBuf, 
-						temp, 
-						inc);
-					if(increment != inc) {
-						this.serialPort.Read(pgBuf, temp + increment, inc - increment);
+						offset, 
+						length);
+					if(readCount != length) {
+						this.serialPort.Read(pgBuf, offset + readCount, length - readCount);
 						System.Threading.Thread.Sleep(40);
 					}
 					this.serialPort.DiscardInBuffer();
-					temp += increment;
-					i += (uint)increment;
+					offset += readCount;
+					address += (uint)readCount;
 					progInc += vars.progressStep;
 
 					if (progInc > 1 && this.Progress < 98) {
@@ -1033,7 +1033,7 @@ namespace BootLoaderLib {
 					CRCSize -= 8192;
 				}
 				CRC ^= GetChecksum(pgBuf, CRCInc, CRCSize);
-				temp = 0;
+				offset = 0;
 				if (CRC != this.vars.CRCValue) {
 					CRC = CRCStart;
 					CRCInc = 0;
